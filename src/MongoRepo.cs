@@ -314,7 +314,7 @@ namespace DataHub
         /// 抓取時間區間
         /// </summary>
         /// <returns></returns>
-        public (DateTime start, DateTime end) GetTimeRange()
+        public (DateTime, DateTime) GetTimeRange()
         {
             var firstDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Ascending(doc => ((IMongoItemEntity)doc).TimeStamp)).Limit(1).FirstOrDefault();
             var lastDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Descending(doc => ((IMongoItemEntity)doc).TimeStamp)).Limit(1).FirstOrDefault();

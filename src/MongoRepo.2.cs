@@ -1,10 +1,12 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.GridFS;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace DataHub
@@ -185,15 +187,14 @@ namespace DataHub
                 _collection.Indexes.CreateOne(indexModel);
 
                 // GridFS file metadata is expired by uploadDate with the same options, so a TTL
-                // index named like _ttlName is created there too.
+                // index named like _ttlName is created there too, replacing an existing one.
                 if(_useGridFs)
                 {
                     var collection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
+                    if (collection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
+                        collection.Indexes.DropOne(_ttlName);
                     var indexModel2 = new CreateIndexModel<BsonDocument>(
                     Builders<BsonDocument>.IndexKeys.Ascending("uploadDate"), indexOptions);
-                    // The fs.files index is never dropped first, so changing the expiry with
-                    // GridFS enabled may fail here after the main index was already replaced, and
-                    // this returns false.
                     collection.Indexes.CreateOne(indexModel2);
                 }
 
@@ -531,36 +532,100 @@ namespace DataHub
 
         public T GetLargeObject<T>(string id)
         {
-            return default;
+            return ByteArrayToObject<T>(GetLargeData(id));
         }
 
         public async Task<T> GetLargeObjectAsync<T>(string id)
         {
-            return await Task.FromResult(default(T));
+            return ByteArrayToObject<T>(await GetLargeDataAsync(id));
         }
 
         public byte[] GetLargeData(string id)
         {
-            return new byte[0];
+            if (!_useGridFs)
+                return null;
+            try
+            {
+                var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
+                return bucket.DownloadAsBytes(new ObjectId(id));
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.Message);
+            }
+            return null;
         }
 
         public async Task<byte[]> GetLargeDataAsync(string id)
         {
-            return await Task.FromResult(new byte[0]);
+            if (!_useGridFs)
+                return null;
+            try
+            {
+                var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
+                return await bucket.DownloadAsBytesAsync(new ObjectId(id));
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.Message);
+            }
+            return null;
         }
 
         public bool GetLargeFile(string id, Stream stream)
         {
-            return true;
+            if (!_useGridFs)
+                return false;
+            try
+            {
+                var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
+                bucket.DownloadToStream(new ObjectId(id), stream);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.Message);
+            }
+            return false;
         }
 
         public async Task<bool> GetLargeFileAsync(string id, Stream stream)
         {
-            return await Task.FromResult(true);
+            if (!_useGridFs)
+                return false;
+            try
+            {
+                var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
+                await bucket.DownloadToStreamAsync(new ObjectId(id), stream);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.Message);
+            }
+            return false;
         }
         #endregion BigData
 
         #region Util
+
+        /// <summary>
+        /// Objects are stored as UTF-8 JSON, as MongoRepo<T> pushes them.
+        /// </summary>
+        private T ByteArrayToObject<T>(byte[] byteArray)
+        {
+            if (byteArray == null)
+                return default;
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(byteArray));
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.Message);
+            }
+            return default;
+        }
 
         /// <summary>
         /// All default sorting is by TimeStamp; documents without that field sort together as if it

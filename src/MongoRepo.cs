@@ -285,11 +285,12 @@ namespace DataHub
 
                 // With GridFS enabled, the same expiry is applied to "fs.files" by uploadDate.
                 // Only the files documents are covered; the chunks collection receives no index
-                // here. This index is created on every change, while only the record index is
-                // dropped first.
+                // here. An existing index there is replaced as the record index is.
                 var _bsonCollection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
                 if (_useGridFs)
                 {
+                    if (_bsonCollection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
+                        _bsonCollection.Indexes.DropOne(_ttlName);
                     // For GridFS "fs.files"
                     var gridFsIndexKeys = Builders<BsonDocument>.IndexKeys.Ascending("uploadDate");
                     var gridFsIndexModel = new CreateIndexModel<BsonDocument>(gridFsIndexKeys, options);
@@ -978,11 +979,7 @@ namespace DataHub
                 var timeRange = TimeRange(start, end);
                 if (timeRange != null)
                     filter &= timeRange;
-                // Unlike the synchronous overload, this path ignores limit and tzi and returns
-                // timestamps as stored in UTC. Callers switching between the two overloads get
-                // different results.
-                var findFluent = _collection.Find(filter).Sort(sortDef);
-                return await findFluent.ToListAsync();
+                return await PostProcAsync(sortDef, filter, limit, tzi);
             }
             catch (MongoConnectionException e)
             {
@@ -1008,10 +1005,9 @@ namespace DataHub
             {
                 tzi = (tzi == null) ? TimeZoneInfo.Local : tzi;
 
-                // The default sort is always newest first. When a caller passes no sort,
-                // isDescending is not consulted here.
+                // With no sort given, isDescending picks the order as in the other queries.
                 if (sortDef == null)
-                    sortDef = GetSort(true);
+                    sortDef = GetSort(isDescending);
                 var timeRange = TimeRange(start, end);
                 if (timeRange != null)
                     filter &= timeRange;
@@ -1035,7 +1031,7 @@ namespace DataHub
                 tzi = (tzi == null) ? TimeZoneInfo.Local : tzi;
 
                 if (sortDef == null)
-                    sortDef = GetSort(true);
+                    sortDef = GetSort(isDescending);
                 // The null check comes after the sort default but before the time filter is
                 // combined, so a null filter returns null instead of a query over all records.
                 if (filter == null)
@@ -1046,10 +1042,7 @@ namespace DataHub
                 var timeRange = TimeRange(start, end);
                 if (timeRange != null)
                     filter &= timeRange;
-                // As in GetByColRangeAsync, limit and tzi are not applied here. The returned
-                // timestamps stay in UTC.
-                var findFluent = _collection.Find(filter).Sort(sortDef);
-                return await findFluent.ToListAsync();
+                return await PostProcAsync(sortDef, filter, limit, tzi);
             }
             catch (MongoConnectionException e)
             {

@@ -610,7 +610,7 @@ namespace DataHub
         #region Util
 
         /// <summary>
-        /// Objects are stored as UTF-8 JSON, as MongoRepo<T> pushes them.
+        /// Objects are stored as UTF-8 JSON, as the typed repository pushes them.
         /// </summary>
         private T ByteArrayToObject<T>(byte[] byteArray)
         {

@@ -172,10 +172,12 @@ namespace DataHub
 
         /// <summary>
         /// No credentials or options are included, so every cached client connects without
-        /// authentication.
+        /// authentication. An IPv6 address such as ::1 is put in brackets, as the format needs.
         /// </summary>
         public static string ConnectionString(string address, uint port)
         {
+            if (address.Contains(':') && !address.StartsWith("["))
+                address = $"[{address}]";
             return $"mongodb://{address}:{port}";
         }
 
@@ -260,6 +262,10 @@ namespace DataHub
 
                 foreach (var collection in collections)
                 {
+                    // collStats fails on a view, which holds no data of its own, so views are left
+                    // out.
+                    if (collection.GetValue("type", "collection") == "view")
+                        continue;
                     var collectionName = collection["name"].AsString;
                     var collInfo = GetCollectionInfo(address, port, dbName, collectionName);
                     collIfoLst.Add(collInfo);
@@ -280,8 +286,8 @@ namespace DataHub
             var collstats = _database[connStr].RunCommand<BsonDocument>(command);
             var bsonSize = collstats["size"].ToInt64();
             var storageSize = collstats["storageSize"].ToInt64();
-            // Read but not stored; a missing freeStorageSize field still throws.
-            var freeStorageSize = collstats["freeStorageSize"].ToInt64();
+            // Read but not stored; a server that sends no freeStorageSize reads as 0.
+            var freeStorageSize = collstats.GetValue("freeStorageSize", 0).ToInt64();
             var lastDocBsonDoc = GetLast(connStr, collectionName);
             CollectionInfo info = new CollectionInfo
             {

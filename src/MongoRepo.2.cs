@@ -162,19 +162,18 @@ namespace DataHub
                 // value cost one index listing.
                 if (ttl == sec)
                     return true;
-                // The old index is dropped before the TimeStamp check below, so a failing check
-                // leaves the collection with no TTL index at all.
-                if (ttl != -1)
-                {
-                    _collection.Indexes.DropOne(_ttlName);
-                }
                 // TimeStamp 필드가 존재하는지 확인
                 var firstDocument = _collection.Find(new BsonDocument()).FirstOrDefault();
                 // Only the first document is inspected; an empty collection always fails here, so
-                // a TTL cannot be set until at least one document exists.
+                // a TTL cannot be set until at least one document exists. The check comes before
+                // the old index is dropped, so a failing check leaves that index in place.
                 if (firstDocument == null || !firstDocument.Contains("TimeStamp"))
                 {
                     throw new Exception("TimeStamp 필드가 존재하지 않습니다.");
+                }
+                if (ttl != -1)
+                {
+                    _collection.Indexes.DropOne(_ttlName);
                 }
 
                 // TTL 인덱스 생성
@@ -243,16 +242,15 @@ namespace DataHub
         public string Add(BsonDocument entity)
         {
             _collection.InsertOne(entity);
-            // Reading _id with AsString throws when the id is an ObjectId, which is the type the
-            // driver generates when _id is missing; only documents with a string _id return
-            // cleanly.
-            return entity["_id"].AsString;
+            // ToString gives the ObjectId's hex string when the driver generated the _id, and a
+            // string _id as it is.
+            return entity["_id"].ToString();
         }
 
         public async Task<string> AddAsync(BsonDocument entity)
         {
             await _collection.InsertOneAsync(entity);
-            return entity["_id"].AsString;
+            return entity["_id"].ToString();
         }
 
         public IList<string> AddMany(IEnumerable<BsonDocument> entities)
@@ -260,13 +258,13 @@ namespace DataHub
             _collection.InsertMany(entities);
             // Re-enumerates entities after the insert, so a lazy sequence that yields new
             // documents each time returns ids of documents that were never inserted.
-            return entities.Select(e => e["_id"].AsString).ToList();
+            return entities.Select(e => e["_id"].ToString()).ToList();
         }
 
         public async Task<IList<string>> AddManyAsync(IEnumerable<BsonDocument> entities)
         {
             await _collection.InsertManyAsync(entities);
-            return entities.Select(e => e["_id"].AsString).ToList();
+            return entities.Select(e => e["_id"].ToString()).ToList();
         }
         #endregion Insert
 

@@ -344,6 +344,10 @@ namespace DataHub
                 _collection.InsertOne(entity);
                 return entity._id;
             }
+            catch (MongoConnectionException e)
+            {
+                CommErrorOccur(e.Message);
+            }
             catch (Exception e)
             {
                 Logger.Log(e.Message);
@@ -1293,13 +1297,14 @@ namespace DataHub
         #endregion
 
         /// <summary>
-        /// Only sets the flag. No client, cursor or watch token is released, and the factory's use
-        /// count is not decremented.
+        /// Sets the flag and cancels a running RunDataReceive watch. No client is released, and the
+        /// factory's use count is not decremented.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!_disposed)
             {
+                _cts?.Cancel();
                 _disposed = true;
             }
         }

@@ -67,6 +67,8 @@ namespace MongoStub
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+            // Stop came between two accepts.
+            catch (InvalidOperationException) { }
         }
 
         void Serve(TcpClient client)

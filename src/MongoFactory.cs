@@ -250,13 +250,13 @@ namespace DataHub
         /// </summary>
         public static IList<CollectionInfo> GetCollectionsInfo(string address, uint port, string dbName)
         {
-            List<CollectionInfo> collIfoLst = new List<CollectionInfo>();
+            List<CollectionInfo> collInfoList = new List<CollectionInfo>();
     
-            var connStr = MongoFactory.DBNameString(address, port, dbName);
+            var dbStr = MongoFactory.DBNameString(address, port, dbName);
             // The 1-second token limits only the ListCollections call; the per-collection stats
             // calls that follow have no such limit.
             var cts = new CancellationTokenSource(1000); // 1000毫秒
-            using (var cursor = _database[connStr].ListCollections(cancellationToken: cts.Token))
+            using (var cursor = _database[dbStr].ListCollections(cancellationToken: cts.Token))
             {
                 var collections = cursor.ToList();
 
@@ -268,27 +268,27 @@ namespace DataHub
                         continue;
                     var collectionName = collection["name"].AsString;
                     var collInfo = GetCollectionInfo(address, port, dbName, collectionName);
-                    collIfoLst.Add(collInfo);
+                    collInfoList.Add(collInfo);
                 }
             }
 
-            return collIfoLst;
+            return collInfoList;
         }
 
         public static CollectionInfo GetCollectionInfo(string address, uint port, string dbName, string collectionName)
         {
-            var connStr = MongoFactory.DBNameString(address, port, dbName);
-            var collection = _database[connStr].GetCollection<BsonDocument>(collectionName);
+            var dbStr = MongoFactory.DBNameString(address, port, dbName);
+            var collection = _database[dbStr].GetCollection<BsonDocument>(collectionName);
             var documentCount = collection.CountDocuments(new BsonDocument());
             var command = new BsonDocument { { "collStats", collectionName } };
             // collStats fails on views and similar non-data entries, and that exception is not
             // caught here.
-            var collstats = _database[connStr].RunCommand<BsonDocument>(command);
+            var collstats = _database[dbStr].RunCommand<BsonDocument>(command);
             var bsonSize = collstats["size"].ToInt64();
             var storageSize = collstats["storageSize"].ToInt64();
             // Read but not stored; a server that sends no freeStorageSize reads as 0.
             var freeStorageSize = collstats.GetValue("freeStorageSize", 0).ToInt64();
-            var lastDocBsonDoc = GetLast(connStr, collectionName);
+            var lastDocBsonDoc = GetLast(dbStr, collectionName);
             CollectionInfo info = new CollectionInfo
             {
                 Name = collectionName,
@@ -312,8 +312,8 @@ namespace DataHub
         /// <returns></returns>
         public static (double InBytes, double OutBytes) GetTotalTraffic(string address, uint port, string dbName)
         {
-            var connStr = MongoFactory.DBNameString(address, port, dbName);
-            var db = _database[connStr];
+            var dbStr = MongoFactory.DBNameString(address, port, dbName);
+            var db = _database[dbStr];
             var command = new BsonDocument { { "serverStatus", 1 } };
             var serverStatus = db.RunCommand<BsonDocument>(command);
 

@@ -189,12 +189,12 @@ namespace DataHub
                 // index named like _ttlName is created there too, replacing an existing one.
                 if(_useGridFs)
                 {
-                    var collection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
-                    if (collection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
-                        collection.Indexes.DropOne(_ttlName);
-                    var indexModel2 = new CreateIndexModel<BsonDocument>(
+                    var filesCollection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
+                    if (filesCollection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
+                        filesCollection.Indexes.DropOne(_ttlName);
+                    var gridFsIndexModel = new CreateIndexModel<BsonDocument>(
                     Builders<BsonDocument>.IndexKeys.Ascending("uploadDate"), indexOptions);
-                    collection.Indexes.CreateOne(indexModel2);
+                    filesCollection.Indexes.CreateOne(gridFsIndexModel);
                 }
 
                 return true;

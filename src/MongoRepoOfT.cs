@@ -132,13 +132,13 @@ namespace DataHub
                         // The enumeration blocks until the next insert or until the token is
                         // cancelled. Cancellation surfaces as an exception that the catch below
                         // logs.
-                        foreach (var newTB in cursor.ToEnumerable(_cts.Token))
+                        foreach (var change in cursor.ToEnumerable(_cts.Token))
                         {
                             // The second argument is the fifth element of the raw change event,
                             // taken by position rather than by field name. If the server changes
                             // the field order, this can yield a different field, or null when that
                             // element is not a document.
-                            callback?.Invoke(newTB.FullDocument, newTB.BackingDocument.AsBsonDocument[4] as BsonDocument);
+                            callback?.Invoke(change.FullDocument, change.BackingDocument.AsBsonDocument[4] as BsonDocument);
                         }
                     }
                 }
@@ -262,12 +262,12 @@ namespace DataHub
         {
             try
             {
-                int _csec = GetTTL();
-                if (_csec == sec)
+                int ttl = GetTTL();
+                if (ttl == sec)
                     return true;
                 // An existing TTL index with a different expiry has to be removed first, because
                 // an index with the same name and other options cannot be created over it.
-                if (_csec != -1)
+                if (ttl != -1)
                     _collection.Indexes.DropOne(_ttlName);
 
                 // 建立TTL索引
@@ -286,15 +286,15 @@ namespace DataHub
                 // With GridFS enabled, the same expiry is applied to "fs.files" by uploadDate.
                 // Only the files documents are covered; the chunks collection receives no index
                 // here. An existing index there is replaced as the record index is.
-                var _bsonCollection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
+                var filesCollection = MongoFactory._database[_dbStr].GetCollection<BsonDocument>("fs.files");
                 if (_useGridFs)
                 {
-                    if (_bsonCollection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
-                        _bsonCollection.Indexes.DropOne(_ttlName);
+                    if (filesCollection.Indexes.List().ToList().Exists(i => i["name"] == _ttlName))
+                        filesCollection.Indexes.DropOne(_ttlName);
                     // For GridFS "fs.files"
                     var gridFsIndexKeys = Builders<BsonDocument>.IndexKeys.Ascending("uploadDate");
                     var gridFsIndexModel = new CreateIndexModel<BsonDocument>(gridFsIndexKeys, options);
-                    _bsonCollection.Indexes.CreateOne(gridFsIndexModel);
+                    filesCollection.Indexes.CreateOne(gridFsIndexModel);
                 }
                 return true;
             }
@@ -1119,8 +1119,8 @@ namespace DataHub
             try
             {
                 var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
-                var t = await bucket.UploadFromBytesAsync(filename, source);
-                return t.ToString();
+                var id = await bucket.UploadFromBytesAsync(filename, source);
+                return id.ToString();
             }
             catch (MongoConnectionException e)
             {
@@ -1391,12 +1391,12 @@ namespace DataHub
             // The results are materialised before the time zone conversion. That way the
             // conversion mutates the same instances that are returned, not objects from a
             // re-enumerated cursor.
-            IEnumerable<T> t = findFluent.ToList();
+            IEnumerable<T> documents = findFluent.ToList();
 
             // 将时区转换回原来的时区
-            ConvertTimeZone(ref t, tzi);
+            ConvertTimeZone(ref documents, tzi);
 
-            return t;
+            return documents;
         }
         /// <summary>
         /// Async twin of PostProc. It falls back to the local zone itself as well, so it does not
@@ -1407,12 +1407,12 @@ namespace DataHub
             filter = filter ?? new BsonDocument();
             var findFluent = _collection.Find(filter).Sort(sort);
             findFluent.Options.Limit = limit;
-            IEnumerable<T> t = await findFluent.ToListAsync();
+            IEnumerable<T> documents = await findFluent.ToListAsync();
 
             // 将时区转换回原来的时区
-            ConvertTimeZone(ref t, tzi ?? TimeZoneInfo.Local);
+            ConvertTimeZone(ref documents, tzi ?? TimeZoneInfo.Local);
 
-            return t;
+            return documents;
         }
         /// <summary>
         /// Builds the TimeStamp window filter, inclusive at both ends. Returns null unless both

@@ -52,10 +52,10 @@ namespace DataHub
                     // The 5-second connect and server-selection timeouts apply only to clients
                     // created here; if the other Connect overloads create the client first, it
                     // keeps the driver defaults.
-                    MongoDB.Driver.MongoClientSettings settings = MongoDB.Driver.MongoClientSettings.FromConnectionString(connStr);
+                    MongoClientSettings settings = MongoClientSettings.FromConnectionString(connStr);
                     settings.ConnectTimeout = TimeSpan.FromSeconds(5);
                     settings.ServerSelectionTimeout = TimeSpan.FromSeconds(5);
-                    _client[connStr] = new MongoDB.Driver.MongoClient(settings);
+                    _client[connStr] = new MongoClient(settings);
                 }
                 // This "connStr::dbName" key must match DBNameString, because the lookups in
                 // GetCollectionInfo, GetTotalTraffic and GetLast use it.
@@ -101,7 +101,7 @@ namespace DataHub
                 string connStr = ConnectionString(address, port);
                 if (!_client.TryGetValue(connStr, out var cli) || cli == null)
                 {
-                    _client[connStr] = new MongoDB.Driver.MongoClient(connStr);
+                    _client[connStr] = new MongoClient(connStr);
                 }
                 var dbStr = connStr + "::" + dbName;
                 if (!_database.ContainsKey(dbStr))
@@ -145,7 +145,7 @@ namespace DataHub
                 string connStr = ConnectionString(address, port);
                 if (!_client.TryGetValue(connStr, out var cli) || cli == null)
                 {
-                    _client[connStr] = new MongoDB.Driver.MongoClient(connStr);
+                    _client[connStr] = new MongoClient(connStr);
                 }
                 var dbStr = connStr + "::" + dbName;
                 if (!_database.ContainsKey(dbStr))
@@ -298,7 +298,7 @@ namespace DataHub
             // Collections without a TimeStamp field leave LastTimeStamp unset.
             if (lastDocBsonDoc != null && lastDocBsonDoc.Contains("TimeStamp"))
             {
-                info.LastTimeStamp = lastDocBsonDoc[("TimeStamp")].ToNullableLocalTime();
+                info.LastTimeStamp = lastDocBsonDoc["TimeStamp"].ToNullableLocalTime();
             }
 
             return info;
@@ -332,11 +332,10 @@ namespace DataHub
                 // Documents without TimeStamp sort after those that have one in descending order,
                 // so they are returned only when no document has the field.
                 var sort = Builders<BsonDocument>.Sort.Descending("TimeStamp");
-                var latest = collection.Find(new BsonDocument())
-                                       .Sort(sort)
-                                       .Limit(1)
-                                       .FirstOrDefault();
-                return latest;
+                return collection.Find(new BsonDocument())
+                                 .Sort(sort)
+                                 .Limit(1)
+                                 .FirstOrDefault();
             }
             catch (Exception ex)
             {

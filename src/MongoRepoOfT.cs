@@ -272,7 +272,7 @@ namespace DataHub
 
                 // 建立TTL索引
                 // For IMongoItemEntity;
-                var keys = Builders<T>.IndexKeys.Ascending(doc => ((IMongoItemEntity)doc).TimeStamp);
+                var keys = Builders<T>.IndexKeys.Ascending(doc => doc.TimeStamp);
                 var options = new CreateIndexOptions
                 {
                     Name = _ttlName,
@@ -317,8 +317,8 @@ namespace DataHub
         /// <returns></returns>
         public (DateTime, DateTime) GetTimeRange()
         {
-            var firstDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Ascending(doc => ((IMongoItemEntity)doc).TimeStamp)).Limit(1).FirstOrDefault();
-            var lastDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Descending(doc => ((IMongoItemEntity)doc).TimeStamp)).Limit(1).FirstOrDefault();
+            var firstDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Ascending(doc => doc.TimeStamp)).Limit(1).FirstOrDefault();
+            var lastDocument = _collection.Find(new BsonDocument()).Sort(Builders<T>.Sort.Descending(doc => doc.TimeStamp)).Limit(1).FirstOrDefault();
 
             // A stored document whose TimeStamp is null makes .Value throw here.
             var earliestTimestamp = (firstDocument != null) ? firstDocument.TimeStamp.Value : default;
@@ -1203,8 +1203,7 @@ namespace DataHub
             try
             {
                 var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
-                var buffer = bucket.DownloadAsBytes(new ObjectId(id));
-                return buffer;
+                return bucket.DownloadAsBytes(new ObjectId(id));
             }
             catch (MongoConnectionException e)
             {
@@ -1228,8 +1227,7 @@ namespace DataHub
             try
             {
                 var bucket = new GridFSBucket(MongoFactory._database[_dbStr]);
-                var t = await bucket.DownloadAsBytesAsync(new ObjectId(id));
-                return t;
+                return await bucket.DownloadAsBytesAsync(new ObjectId(id));
             }
             catch (MongoConnectionException e)
             {
@@ -1324,8 +1322,7 @@ namespace DataHub
             try
             {
                 string json = JsonConvert.SerializeObject(obj);
-                byte[] byteArray = Encoding.UTF8.GetBytes(json);
-                return byteArray;
+                return Encoding.UTF8.GetBytes(json);
             }
             catch (MongoConnectionException e)
             {
@@ -1344,8 +1341,7 @@ namespace DataHub
             try
             {
                 string json = Encoding.UTF8.GetString(byteArray);
-                TT obj = JsonConvert.DeserializeObject<TT>(json);
-                return obj;
+                return JsonConvert.DeserializeObject<TT>(json);
             }
             catch (MongoConnectionException e)
             {
@@ -1360,9 +1356,9 @@ namespace DataHub
         private SortDefinition<T> GetSort(bool isDescending)
         {
             if (isDescending)
-                return Builders<T>.Sort.Descending(doc => ((IMongoItemEntity)doc).TimeStamp);
+                return Builders<T>.Sort.Descending(doc => doc.TimeStamp);
             else
-                return Builders<T>.Sort.Ascending(doc => ((IMongoItemEntity)doc).TimeStamp);
+                return Builders<T>.Sort.Ascending(doc => doc.TimeStamp);
         }
         /// <summary>
         /// Rewrites each document's TimeStamp in memory from UTC into the requested zone. The
